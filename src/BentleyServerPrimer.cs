@@ -60,12 +60,12 @@ namespace BentleyServerModePrimer
             {
                 Thread.Sleep(500);
                 Process[] realLicSvcProcesses;
-                // Lookup is by the first started process's name; if that name can't be read, the
-                // check returns without throwing and startup proceeds.
+                // Lookup is by the name of the file psi starts, which stays readable after a started
+                // process has exited; if the lookup itself fails, the check returns without throwing.
                 try
                 {
                     // Must get real processes every time..
-                    realLicSvcProcesses = Process.GetProcessesByName(process.ProcessName);
+                    realLicSvcProcesses = Process.GetProcessesByName(Path.GetFileNameWithoutExtension(psi.FileName));
                 }
                 catch (Exception)
                 {
