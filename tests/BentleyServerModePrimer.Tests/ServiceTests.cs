@@ -28,6 +28,7 @@ namespace BentleyServerModePrimer.Tests
         {
             var lockFile = Path.GetTempFileName();
             File.Delete(lockFile);
+            // --debug keeps the host in the foreground, as the test's own child that it can wait for.
             var host = Process.Start("mono-service", $"--debug -l:{lockFile} \"{typeof(BentleyServerPrimer).Assembly.Location}\"");
             for (var i = 0; i < 300 && !Ids().Except(running).Any(); i++) Thread.Sleep(100);
 
@@ -51,8 +52,9 @@ namespace BentleyServerModePrimer.Tests
         public void StartFailsAfterTenTriesWhenTheLicenseServiceExitsAtOnce()
         {
             var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
-            File.Copy("/bin/true", Path.Combine(folder, LicenseService + ".exe"));
-            Registry.LocalMachine.CreateSubKey(InstallKey).SetValue("Location", Path.Combine(folder, LicenseService + ".exe"));
+            var exe = Path.Combine(folder, LicenseService + ".exe");
+            File.Copy("/bin/true", exe);
+            Registry.LocalMachine.CreateSubKey(InstallKey).SetValue("Location", exe);
 
             var e = Assert.Throws<Exception>(() => new Primer().Start());
             Assert.Equal("Bentley.Licensing.Service.exe not running after 10 tries", e.Message);
