@@ -72,6 +72,11 @@ namespace BentleyServerModePrimer
                     return;
                 }
 
+                foreach (var realLicSvcProcess in realLicSvcProcesses)
+                {
+                    realLicSvcProcess.Dispose();
+                }
+
                 if (realLicSvcProcesses.Any())
                 {
                     isRunning = true;
@@ -83,6 +88,7 @@ namespace BentleyServerModePrimer
                 {
                     // Relaunches on tries 0, 3, 6 and 9, so at most four extra starts; worst case
                     // OnStart blocks about 5 + 10×0.5 + 4×3 = 22 seconds.
+                    process.Dispose();
                     process = Process.Start(psi);
 
                     // Let it settle down..
@@ -91,6 +97,8 @@ namespace BentleyServerModePrimer
 
                 ++tries;
             }
+
+            process.Dispose();
 
             if (!isRunning)
             {
