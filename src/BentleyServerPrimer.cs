@@ -19,7 +19,7 @@ namespace BentleyServerModePrimer
         {
             using (var reg = Registry.LocalMachine.OpenSubKey(subKey, false))
             {
-                var location = (reg?.GetValue("Location", String.Empty) ?? string.Empty) as string;
+                var location = reg?.GetValue("Location") as string;
                 // Returns the folder of the file named by the Location value, or null when the key
                 // or value is missing, empty or not a string.
                 return string.IsNullOrEmpty(location) ? null : Path.GetDirectoryName(location);
